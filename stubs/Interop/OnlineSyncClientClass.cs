@@ -4,7 +4,8 @@
  * server's items at the same relative paths, and registered adaptation data under
  * adaptation/<jobId>/. Sync info comes from comparing that cache with the content that the server
  * lists through the proxy handed to Connect; Synchronize downloads what differs. Failures are
- * COMException with an HRESULT, as the real component reports them.
+ * COMException with an HRESULT, as the real component reports them. While no server is connected,
+ * sync info compares the cache with the content of the last sync, kept under sync/.
  */
 using System;
 using System.Collections.Generic;
@@ -75,72 +76,144 @@ namespace TalleRia.Interop.SmIaOnlineSyncClient
             dataRoot = null;
         }
 
+        /// <summary>
+        /// Compares the cache with the server's content, or, while no server is connected, with
+        /// the content of the last sync of each part. A part never synced needs an update.
+        /// </summary>
         public SSyncInfo[] GetSyncInfo(int syncFlags, string user, ref SInputChannel channel, LanguageId languageId, string conText, int reserved)
         {
             List<SSyncInfo> result = new List<SSyncInfo>();
-            HashSet<string> known = new HashSet<string>(StringComparer.Ordinal);
-            SContentItem[] content = Server.GetContent(syncFlags, user, languageId, conText);
 
-            foreach (SContentItem item in content)
-                known.Add(item.path);
-
-            foreach (SContentItem item in content)
+            foreach (KeyValuePair<string, SContentItem[]> part in Content(syncFlags, user, languageId, conText, server != null))
             {
-                string local = LocalPath(item.path);
+                if (part.Value == null)
+                {
+                    result.Add(new SSyncInfo { name = part.Key, statusFlags = (int)StatusFlags.STATF_UPDATE_REQUIRED });
+                    continue;
+                }
 
-                if (item.hash == null)
+                HashSet<string> known = new HashSet<string>(StringComparer.Ordinal);
+                foreach (SContentItem item in part.Value)
+                    known.Add(item.path);
+
+                foreach (SContentItem item in part.Value)
                 {
-                    // Files the cache holds in this folder that the server has not got.
-                    if (!Directory.Exists(local))
-                        continue;
-                    foreach (string file in Directory.GetFiles(local))
+                    string local = LocalPath(item.path);
+
+                    if (item.hash == null)
                     {
-                        string path = item.path + "/" + Path.GetFileName(file);
-                        if (!known.Contains(path))
-                            result.Add(new SSyncInfo { name = path, uploadSize = (int)new FileInfo(file).Length });
+                        // Files the cache holds in this folder that the server has not got.
+                        if (!Directory.Exists(local))
+                            continue;
+                        foreach (string file in Directory.GetFiles(local))
+                        {
+                            string path = item.path + "/" + Path.GetFileName(file);
+                            if (!known.Contains(path))
+                                result.Add(new SSyncInfo { name = path, uploadSize = (int)new FileInfo(file).Length });
+                        }
                     }
-                }
-                else if (!File.Exists(local) || Hash(File.ReadAllBytes(local)) != item.hash)
-                {
-                    result.Add(new SSyncInfo { name = item.path, statusFlags = (int)StatusFlags.STATF_UPDATE_REQUIRED, downloadSize = item.size });
-                }
-                else
-                {
-                    result.Add(new SSyncInfo { name = item.path });
+                    else if (!IsCurrent(item))
+                    {
+                        result.Add(new SSyncInfo { name = item.path, statusFlags = (int)StatusFlags.STATF_UPDATE_REQUIRED, downloadSize = item.size });
+                    }
+                    else
+                    {
+                        result.Add(new SSyncInfo { name = item.path });
+                    }
                 }
             }
 
             return result.ToArray();
         }
 
+        /// <summary>
+        /// Downloads what differs from the server's content, then keeps that content as the
+        /// manifest of each part for later checks without a server.
+        /// </summary>
         public void Synchronize(int syncFlags, string user, ref SInputChannel channel, LanguageId languageId, string conText, int reserved)
         {
-            SContentItem[] content = Server.GetContent(syncFlags, user, languageId, conText);
+            IOnlineSyncServer connection = Server;
+            Dictionary<string, SContentItem[]> content = Content(syncFlags, user, languageId, conText, true);
             List<SContentItem> pending = new List<SContentItem>();
 
-            foreach (SContentItem item in content)
+            foreach (SContentItem[] part in content.Values)
             {
-                string local = LocalPath(item.path);
-
-                if (item.hash == null)
-                    Directory.CreateDirectory(local);
-                else if (!File.Exists(local) || Hash(File.ReadAllBytes(local)) != item.hash)
-                    pending.Add(item);
+                foreach (SContentItem item in part)
+                {
+                    if (item.hash == null)
+                        Directory.CreateDirectory(LocalPath(item.path));
+                    else if (!IsCurrent(item))
+                        pending.Add(item);
+                }
             }
 
             for (int i = 0; i < pending.Count; i++)
             {
                 string local = LocalPath(pending[i].path);
                 Directory.CreateDirectory(Path.GetDirectoryName(local));
-                File.WriteAllBytes(local, Server.Download(pending[i].path));
+                File.WriteAllBytes(local, connection.Download(pending[i].path));
                 RaiseProgress((i + 1) * 100 / pending.Count);
             }
 
             if (pending.Count == 0)
                 RaiseProgress(100);
 
+            foreach (KeyValuePair<string, SContentItem[]> part in content)
+            {
+                List<string> lines = new List<string>();
+                foreach (SContentItem item in part.Value)
+                    lines.Add(item.path + "\t" + item.size + "\t" + item.hash);
+                Directory.CreateDirectory(LocalPath("sync"));
+                File.WriteAllLines(LocalPath(part.Key), lines.ToArray());
+            }
+
             if (!string.IsNullOrEmpty(user))
                 lastUser = user;
+        }
+
+        /// <summary>
+        /// The content of each part that the flags cover, keyed by the path of its manifest in the
+        /// cache: from the server, or from the manifest, null where there is none.
+        /// </summary>
+        private Dictionary<string, SContentItem[]> Content(int syncFlags, string user, LanguageId languageId, string conText, bool fromServer)
+        {
+            Dictionary<string, SContentItem[]> content = new Dictionary<string, SContentItem[]>();
+
+            foreach (SyncFlags part in new[] { SyncFlags.SYNC_USER_DATA, SyncFlags.SYNC_TOOLS_RESOURCES, SyncFlags.SYNC_LM_TRAINING })
+            {
+                if ((syncFlags & (int)part) == 0)
+                    continue;
+
+                string key = part == SyncFlags.SYNC_USER_DATA ? user + "_" + languageId : part == SyncFlags.SYNC_TOOLS_RESOURCES ? languageId.ToString() : languageId + "_" + conText;
+                string manifest = "sync/" + part + "_" + key + ".txt";
+
+                if (fromServer)
+                {
+                    content[manifest] = Server.GetContent((int)part, user, languageId, conText);
+                }
+                else if (File.Exists(LocalPath(manifest)))
+                {
+                    List<SContentItem> items = new List<SContentItem>();
+                    foreach (string line in File.ReadAllLines(LocalPath(manifest)))
+                    {
+                        string[] fields = line.Split('\t');
+                        items.Add(new SContentItem { path = fields[0], size = int.Parse(fields[1]), hash = fields[2].Length == 0 ? null : fields[2] });
+                    }
+                    content[manifest] = items.ToArray();
+                }
+                else
+                {
+                    content[manifest] = null;
+                }
+            }
+
+            return content;
+        }
+
+        private bool IsCurrent(SContentItem item)
+        {
+            string local = LocalPath(item.path);
+            return File.Exists(local) && Hash(File.ReadAllBytes(local)) == item.hash;
         }
 
         /// <summary>
