@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -61,16 +60,6 @@ public sealed class Setup : IDisposable
     public void Register(Client client, string jobId)
     {
         client.RegisterAdaptationData(jobId, Path.Combine(Jobs, "J1.smx"), Path.Combine(Jobs, "J1.wav"), Path.Combine(Jobs, "J1.txt"));
-    }
-
-    public static void SetRetryDelay(string seconds)
-    {
-        Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-        config.AppSettings.Settings.Remove("AdaptationDataUploadRetryDelaySeconds");
-        if (seconds != null)
-            config.AppSettings.Settings.Add("AdaptationDataUploadRetryDelaySeconds", seconds);
-        config.Save();
-        ConfigurationManager.RefreshSection("appSettings");
     }
 
     public void Dispose()
