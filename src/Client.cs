@@ -900,8 +900,17 @@ namespace TalleRia.InterActive.DataSync
                     serverProxy.OpenSession(session);
 
                     // The server has to be prepared inside the open session, before the COM
-                    // download below asks it for data.
-                    this.PrepareUserSync(user, inputChannel, languageId);
+                    // download below asks it for data. A failed preparation closes the session
+                    // here, as private Synchronize is not reached.
+                    try
+                    {
+                        this.PrepareUserSync(user, inputChannel, languageId);
+                    }
+                    catch
+                    {
+                        serverProxy.CloseSession();
+                        throw;
+                    }
 
                     // An empty conText is passed because user-data sync is not tied to a conText.
                     this.Synchronize((int)SmIaDataSynchronization.SyncFlags.SYNC_USER_DATA, user, inputChannel, languageId, "", "Synchronization for Initial Training failed!");
@@ -941,7 +950,17 @@ namespace TalleRia.InterActive.DataSync
 
                     serverProxy.OpenSession(session);
 
-                    PreparePhoneticTranscriberSync(languageId, conText);
+                    // A failed preparation closes the session here, as private Synchronize is not
+                    // reached.
+                    try
+                    {
+                        PreparePhoneticTranscriberSync(languageId, conText);
+                    }
+                    catch
+                    {
+                        serverProxy.CloseSession();
+                        throw;
+                    }
 
                     // Empty user and default channel, as in IsReadyForPhoneticTranscription.
                     SmIa.SInputChannel channel = new SmIa.SInputChannel();
@@ -1013,8 +1032,17 @@ namespace TalleRia.InterActive.DataSync
                     }
 
                     // Preparation runs before the second language query; with a server below
-                    // version 3 the conText is not sent at all.
-                    this.PrepareUserSync3(user, channel, rLanguageId, conText);
+                    // version 3 the conText is not sent at all. A failure here or in the second
+                    // query closes the session, as private Synchronize is not reached.
+                    try
+                    {
+                        this.PrepareUserSync3(user, channel, rLanguageId, conText);
+                    }
+                    catch
+                    {
+                        serverProxy.CloseSession();
+                        throw;
+                    }
 
                     // Second attempt after preparation. This time a failure is rethrown, ending
                     // the sync before any download.
@@ -1027,6 +1055,7 @@ namespace TalleRia.InterActive.DataSync
                         catch (Exception exception)
                         {
                             logger.LogError("QueryConTextLanguage failed. " + exception.ToString());
+                            serverProxy.CloseSession();
                             throw;
                         }
                     }

@@ -87,6 +87,9 @@ public class JobTests
             Assert.Equal(File.ReadAllText(Path.Combine(setup.ServerData, path)), File.ReadAllText(Path.Combine(setup.Cache, path)));
             Assert.True(client.IsReadyForSpeechRecognition("alice", Setup.Channel, "radiology"));
             Assert.Equal(new[] { "PrepareUserSync3" }, setup.Server.PrepareCalls);
+
+            Assert.Throws<System.ArgumentException>(() => client.Synchronize("bob", Setup.Channel, "radiology"));
+            Assert.Equal(0, setup.Server.OpenSessions);
         }
     }
 
@@ -100,6 +103,9 @@ public class JobTests
             client.SynchronizeForInitialTraining("alice", Setup.Channel, LanguageId.LID_EN_US);
             Assert.True(client.IsReadyForInitialTraining("alice", Setup.Channel, LanguageId.LID_EN_US));
             Assert.True(File.Exists(Path.Combine(setup.Cache, "users", "alice", "LID_EN_US", "profile.dat")));
+
+            Assert.Throws<System.ArgumentException>(() => client.SynchronizeForInitialTraining("bob", Setup.Channel, LanguageId.LID_EN_US));
+            Assert.Equal(0, setup.Server.OpenSessions);
         }
     }
 
@@ -112,6 +118,9 @@ public class JobTests
             client.SynchronizeForPhoneticTranscription(LanguageId.LID_EN_US, "radiology");
             Assert.True(client.IsReadyForPhoneticTranscription(LanguageId.LID_EN_US, "radiology"));
             Assert.True(File.Exists(Path.Combine(setup.Cache, "languages", "LID_EN_US", "contexts", "radiology", "lm.txt")));
+
+            Assert.Throws<System.ArgumentException>(() => client.SynchronizeForPhoneticTranscription(LanguageId.LID_EN_US, "cardiology"));
+            Assert.Equal(0, setup.Server.OpenSessions);
         }
     }
 

@@ -40,6 +40,9 @@ namespace TalleRia.InterActive.SyncServer
         /// <summary>The statistics received, in order.</summary>
         public List<SyncStatistics> Statistics { get; private set; }
 
+        /// <summary>Sessions opened and not yet closed.</summary>
+        public int OpenSessions { get { return openSessions.Count; } }
+
         public SyncServer(string dataFolder)
         {
             this.dataFolder = dataFolder;
