@@ -1087,7 +1087,7 @@ namespace TalleRia.InterActive.DataSync
                     {
                         _syncStatistics._downloadSize += info.downloadSize;
                         _syncStatistics._uploadSize += info.uploadSize;
-                    };
+                    }
 
                     ++_syncStatistics._queries;
 
@@ -1535,7 +1535,7 @@ namespace TalleRia.InterActive.DataSync
                     return;
                 }
 
-                OnProgress((int)progress);
+                OnProgress(progress);
             }
         }
 
