@@ -1303,9 +1303,9 @@ namespace TalleRia.InterActive.DataSync
                         // An id returned by both queries is kept only in the corrected list, so it
                         // is uploaded once, in the second pass. List.Remove drops only the first
                         // match.
-                        foreach (string idTranscribing in idsCorrected)
+                        foreach (string idCorrected in idsCorrected)
                         {
-                            idsTranscribing.Remove(idTranscribing);
+                            idsTranscribing.Remove(idCorrected);
                         }
                     }
                     catch (Exception exception)
