@@ -10,7 +10,7 @@ using Xunit;
 public class JobTests
 {
     [Fact]
-    public void Job01_FirstAccessibleServerIsTheFirstThatAnswers()
+    public void FirstAccessibleServerIsTheFirstThatAnswers()
     {
         using (Setup setup = new Setup())
         {
@@ -21,7 +21,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job02_OpenWithConfigFileCreatesTheCacheAndKeepsTheServerList()
+    public void OpenWithConfigFileCreatesTheCacheAndKeepsTheServerList()
     {
         using (Setup setup = new Setup())
         using (Client client = new Client())
@@ -35,7 +35,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_ReadyForSpeechRecognitionFollowsTheServerContent()
+    public void ReadyForSpeechRecognitionFollowsTheServerContent()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -50,7 +50,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job04_ReadyForInitialTrainingFollowsTheCachedUserData()
+    public void ReadyForInitialTrainingFollowsTheCachedUserData()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -64,7 +64,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job05_ReadyForPhoneticTranscriptionCoversToolsAndConTextData()
+    public void ReadyForPhoneticTranscriptionCoversToolsAndConTextData()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -76,7 +76,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job06_SynchronizeDownloadsWhatDiffers()
+    public void SynchronizeDownloadsWhatDiffers()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -94,7 +94,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_SynchronizeForInitialTraining()
+    public void SynchronizeForInitialTraining()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -110,7 +110,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job08_SynchronizeForPhoneticTranscription()
+    public void SynchronizeForPhoneticTranscription()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -125,7 +125,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job09_RegisteredAdaptationDataIsHeldInTheCache()
+    public void RegisteredAdaptationDataIsHeldInTheCache()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -137,7 +137,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_UploadedAdaptationDataLeavesTheCache()
+    public void UploadedAdaptationDataLeavesTheCache()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -152,7 +152,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_ProgressReachesTheSubscriber()
+    public void ProgressReachesTheSubscriber()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -166,7 +166,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_StatisticsAreSentAndReset()
+    public void StatisticsAreSentAndReset()
     {
         using (Setup setup = new Setup())
         using (Client client = setup.Open())
@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_CloseReleasesTheSyncClient()
+    public void CloseReleasesTheSyncClient()
     {
         using (Setup setup = new Setup())
         {
